@@ -29,18 +29,17 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
 
+        /// <summary>
+        /// Every dependency the plug-ins here name is hard, so the stand-in treats each as hard.
+        /// </summary>
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 
     /// <summary>
@@ -76,12 +75,12 @@ namespace BepInEx.Logging
     /// </summary>
     public sealed class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data)
         {
@@ -100,7 +99,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName.PadLeft(20) + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName.PadLeft(20) + "] " + data);
         }
     }
 }
@@ -136,10 +135,7 @@ namespace BepInEx.Bootstrap
                 progress = false;
                 foreach (Type type in pending.ToArray())
                 {
-                    var deps = type.GetCustomAttributes<BepInDependency>()
-                        .Where(d => d.Flags == BepInDependency.DependencyFlags.HardDependency ||
-                                    pluginTypes.Any(t => Guid(t) == d.DependencyGUID));
-                    if (!deps.All(d => loaded.Contains(d.DependencyGUID)))
+                    if (!type.GetCustomAttributes<BepInDependency>().All(d => loaded.Contains(d.DependencyGUID)))
                         continue;
 
                     ManagerObject.AddComponent(type);

@@ -209,7 +209,7 @@ public sealed class FlameMovement : MonoBehaviour
     {
         ProjectileHit hit = GetComponent<ProjectileHit>();
         if (hit != null)
-            hit.Hit(new RaycastHit { point = transform.position, collider = other }, 1f);
+            hit.Hit(new RaycastHit { point = transform.position }, 1f);
     }
 }
 

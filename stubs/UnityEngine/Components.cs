@@ -27,7 +27,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Collider collider;
     }
 
     public sealed class Light : Behaviour
@@ -115,7 +114,7 @@ namespace UnityEngine
         private bool ownsMaterial;
 
         public bool receiveShadows = true;
-        public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
+        public Rendering.ShadowCastingMode shadowCastingMode;
         public bool allowOcclusionWhenDynamic;
         public MotionVectorGenerationMode motionVectorGenerationMode;
         public int rendererPriority;
@@ -229,12 +228,10 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
     }
 
     public enum LightProbeUsage
     {
-        Off,
         BlendProbes,
     }
 }

@@ -87,11 +87,6 @@ namespace UnityEngine
             return (a - b).magnitude;
         }
 
-        public override string ToString()
-        {
-            return ToString("F1");
-        }
-
         public string ToString(string format)
         {
             return "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " +
@@ -202,11 +197,6 @@ namespace UnityEngine
             this.g = g;
             this.b = b;
             this.a = a;
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
         }
     }
 
