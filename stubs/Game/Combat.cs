@@ -135,7 +135,6 @@ public sealed class RangeWeapon : Weapon
     }
 }
 
-[Serializable]
 public sealed class ObjectToSpawn
 {
     public GameObject objectToSpawn;

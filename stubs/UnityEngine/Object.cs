@@ -376,14 +376,11 @@ namespace UnityEngine
     /// <summary>
     /// What Instantiate copies: the hierarchy with names, active flags and local transforms, and on
     /// each component its public and [SerializeField] fields. A reference into the copied
-    /// hierarchy points at the copy; arrays and [Serializable] classes are copied deeply; every
-    /// other field starts at its default.
+    /// hierarchy, alone or in an array, points at the copy; every other field starts at its
+    /// default.
     /// </summary>
     internal static class Cloner
     {
-        private static readonly MethodInfo memberwiseClone =
-            typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-
         internal static GameObject Clone(GameObject original, Vector3? position, Quaternion? rotation)
         {
             var map = new Dictionary<Object, Object>();
@@ -396,7 +393,7 @@ namespace UnityEngine
                 copy.transform.rotation = rotation.Value;
 
             foreach (KeyValuePair<Component, Component> pair in pairs)
-                CopyFields(pair.Key, pair.Value, pair.Key.GetType(), typeof(Component), map, false);
+                CopyFields(pair.Key, pair.Value, map);
 
             if (copy.activeInHierarchy)
                 copy.Awaken();
@@ -431,16 +428,14 @@ namespace UnityEngine
             return go;
         }
 
-        private static void CopyFields(object from, object to, Type type, Type stop,
-            Dictionary<Object, Object> map, bool allFields)
+        private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
-            for (Type t = type; t != null && t != stop; t = t.BaseType)
+            for (Type t = from.GetType(); t != typeof(Component); t = t.BaseType)
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public |
                     BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (allFields || (field.IsPublic && !field.IsNotSerialized) ||
-                        field.IsDefined(typeof(SerializeField), false))
+                    if ((field.IsPublic && !field.IsNotSerialized) || field.IsDefined(typeof(SerializeField), false))
                     {
                         field.SetValue(to, CopyValue(field.GetValue(from), map));
                     }
@@ -460,14 +455,7 @@ namespace UnityEngine
                     copyArray.SetValue(CopyValue(array.GetValue(i), map), i);
                 return copyArray;
             }
-
-            Type type = value?.GetType();
-            if (type == null || !type.IsClass || !type.IsSerializable || value is string || value is Delegate)
-                return value;
-
-            object clone = memberwiseClone.Invoke(value, null);
-            CopyFields(value, clone, type, null, map, true);
-            return clone;
+            return value;
         }
     }
 }
