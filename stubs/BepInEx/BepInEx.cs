@@ -122,10 +122,7 @@ namespace BepInEx.Bootstrap
         public static void Load(params Type[] pluginTypes)
         {
             if (ManagerObject == null)
-            {
                 ManagerObject = new GameObject("BepInEx_Manager");
-                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
-            }
 
             var loaded = new HashSet<string>();
             var pending = pluginTypes.ToList();

@@ -331,9 +331,6 @@ namespace UnityEngine
     /// </summary>
     internal static class Messages
     {
-        private static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> cache =
-            new Dictionary<KeyValuePair<Type, string>, MethodInfo>();
-
         internal static void Awake(MonoBehaviour behaviour)
         {
             behaviour.awoken = true;
@@ -358,17 +355,12 @@ namespace UnityEngine
 
         private static MethodInfo Find(Type type, string methodName)
         {
-            var key = new KeyValuePair<Type, string>(type, methodName);
-            if (cache.TryGetValue(key, out MethodInfo cached))
-                return cached;
-
             MethodInfo method = null;
             for (Type t = type; method == null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 method = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public |
                     BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
             }
-            cache[key] = method;
             return method;
         }
     }
