@@ -175,10 +175,11 @@ namespace HelmetEditorPatch
                 // Holds the ids added for this spec only, so a failure undoes this spec and not
                 // earlier ones.
                 var added_this = new List<DatabaseID>();
+                GameObject prop = null;
                 try
                 {
                     DatabaseID id = NewId(props, ci.Entity.GUID, "helmet/" + spec.DisplayName);
-                    GameObject prop = BuildHelmet(ci.Entity, spec, id);
+                    prop = BuildHelmet(ci.Entity, spec, id);
                     if (prop == null)
                         continue;
 
@@ -206,8 +207,13 @@ namespace HelmetEditorPatch
                     foreach (DatabaseID rid in added_this)
                     {
                         props.Remove(rid);
-                        try { if (assets != null) assets.Remove(rid); } catch { }
+                        // Only this helmet's own asset entry goes; one that held the id first stays.
+                        UnityEngine.Object own;
+                        try { if (assets != null && assets.TryGetValue(rid, out own) && own == prop) assets.Remove(rid); } catch { }
                     }
+                    // The helmet outlives scene loads, so one left out of the tables is destroyed.
+                    if (prop != null)
+                        UnityEngine.Object.DestroyImmediate(prop);
                     log.LogError("头盔 " + spec.DisplayName + " 失败（已回滚）: " + ex);
                 }
             }
@@ -360,6 +366,7 @@ namespace HelmetEditorPatch
                     var spec = GunSpecs[i];
                     DatabaseID id = default(DatabaseID);
                     bool added_this = false;
+                    GameObject gun = null;
                     try
                     {
                         object raw;
@@ -386,7 +393,7 @@ namespace HelmetEditorPatch
                         // is added right after. The next spec's NewId call therefore sees it and
                         // avoids it.
                         id = NewId(weapons, ci.Entity.GUID, "gun/" + spec.DisplayName);
-                        GameObject gun = BuildGun(container, ci.Entity, spec, id, lcd, assets, i);
+                        gun = BuildGun(container, ci.Entity, spec, id, lcd, assets, i);
                         if (gun == null) continue;
 
                         weapons.Add(id, gun);
@@ -406,10 +413,27 @@ namespace HelmetEditorPatch
                     }
                     catch (Exception ex)
                     {
+                        UnityEngine.Object own;
                         if (added_this)
                         {
                             try { weapons.Remove(id); } catch { }
-                            try { if (assets != null) assets.Remove(id); } catch { }
+                            try { if (assets != null && assets.TryGetValue(id, out own) && own == gun) assets.Remove(id); } catch { }
+                        }
+                        if (gun != null)
+                        {
+                            // The gun outlives scene loads, and BuildGun registered its projectile
+                            // under 900000 + i, so both go.
+                            var projectiles = AccessTools.Field(typeof(LandfallContentDatabase), "m_projectiles")
+                                ?.GetValue(lcd) as IDictionary<DatabaseID, GameObject>;
+                            DatabaseID pid = new DatabaseID(ModId, 900000 + i);
+                            GameObject proj;
+                            if (projectiles != null && projectiles.TryGetValue(pid, out proj))
+                            {
+                                projectiles.Remove(pid);
+                                try { if (assets != null && assets.TryGetValue(pid, out own) && own == proj) assets.Remove(pid); } catch { }
+                                UnityEngine.Object.DestroyImmediate(proj);
+                            }
+                            UnityEngine.Object.DestroyImmediate(gun);
                         }
                         log.LogError("枪械 " + spec.DisplayName + " 失败（已回滚）: " + ex);
                     }
