@@ -556,7 +556,7 @@ namespace HelmetEditorPatch
                 // pointing at it. It is parked at the hidden height so the y < -1000 checks
                 // elsewhere leave it idle.
                 DontDestroyOnLoad(bullet);
-                bullet.transform.position = new Vector3(0, -10000, 0);
+                bullet.transform.position = HiddenOrigin;
                 bullet.name = displayName;
 
                 var hit = bullet.GetComponentInChildren<ProjectileHit>();
