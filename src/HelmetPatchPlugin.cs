@@ -16,8 +16,8 @@ using UnityEngine.Rendering;
 
 namespace HelmetEditorPatch
 {
-    [BepInPlugin("modernization.helmet.patch", "Helmet Editor Patch", "0.2.0")]
-    [BepInDependency("modernization.port.bepinex", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInPlugin(Guid, "Helmet Editor Patch", Version)]
+    [BepInDependency(PortGuid, BepInDependency.DependencyFlags.HardDependency)]
     public sealed partial class HelmetPatchPlugin : BaseUnityPlugin
     {
         public const string Guid = "modernization.helmet.patch";
