@@ -1093,16 +1093,16 @@ namespace HelmetEditorPatch
             if (spec.Flashlight)
             {
                 // A gun with a flashlight has its possession aiming mode set to left hand.
-                var wLight = gun.GetComponent<Weapon>();
-                if (wLight != null)
-                    wLight.possessionAimingMode = Weapon.PossessionAimingMode.leftHand;
+                var weapon = gun.GetComponent<Weapon>();
+                if (weapon != null)
+                    weapon.possessionAimingMode = Weapon.PossessionAimingMode.leftHand;
 
                 Transform lightHost = null;
-                foreach (Transform t2 in gun.GetComponentsInChildren<Transform>(true))
+                foreach (Transform child in gun.GetComponentsInChildren<Transform>(true))
                 {
-                    if (t2.gameObject.name.Contains("FlashLightprefab"))
+                    if (child.gameObject.name.Contains("FlashLightprefab"))
                     {
-                        lightHost = t2;
+                        lightHost = child;
                         break;
                     }
                 }
@@ -1120,10 +1120,10 @@ namespace HelmetEditorPatch
                 l.enabled = true;
 
                 // 锥方向朝枪口
-                var kshoot = gun.GetComponentInChildren<ShootPosition>();
-                if (kshoot != null)
+                var shootPosition = gun.GetComponentInChildren<ShootPosition>();
+                if (shootPosition != null)
                 {
-                    Vector3 fwd = kshoot.transform.forward;
+                    Vector3 fwd = shootPosition.transform.forward;
                     // Too short a forward vector is skipped, since LookRotation of a zero vector
                     // gives no usable direction.
                     if (fwd.sqrMagnitude > 0.0001f)
@@ -1133,7 +1133,7 @@ namespace HelmetEditorPatch
                 // The keeper re-applies the light and its aim every frame on spawned copies.
                 FlashlightKeeper keeper = gun.AddComponent<FlashlightKeeper>();
                 keeper.light = l;
-                keeper.shoot = kshoot;
+                keeper.shoot = shootPosition;
             }
 
             WeaponItem wi = gun.GetComponent<WeaponItem>();
@@ -1195,10 +1195,10 @@ namespace HelmetEditorPatch
                 }
                 else if (spec.RocketBullet)
                 {
-                    GameObject disk = BuildGrenadeBullet(db, assets, "现代弹丸·" + spec.DisplayName,
+                    GameObject grenadeBullet = BuildGrenadeBullet(db, assets, "现代弹丸·" + spec.DisplayName,
                                                         900000 + specIndex);
-                    if (disk != null)
-                        rw.ObjectToSpawn = disk;
+                    if (grenadeBullet != null)
+                        rw.ObjectToSpawn = grenadeBullet;
                 }
                 else if (spec.MuzzleEffects && spec.ModernBullet)
                 {
@@ -1248,9 +1248,9 @@ namespace HelmetEditorPatch
                     jetSystems = jet.GetComponentsInChildren<ParticleSystem>(true);
 
                 // 模型枪口跟随
-                var jshoot = GetComponentInChildren<ShootPosition>();
-                if (jetTransform && jshoot && jshoot.transform.parent)
-                    jetTransform.SetParent(jshoot.transform.parent);
+                var shootPosition = GetComponentInChildren<ShootPosition>();
+                if (jetTransform && shootPosition && shootPosition.transform.parent)
+                    jetTransform.SetParent(shootPosition.transform.parent);
 
                 RangeWeapon rw = GetComponent<RangeWeapon>();
                 var addAction = AccessTools.Method(typeof(RangeWeapon), "AddShootAction");
