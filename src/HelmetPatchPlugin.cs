@@ -68,10 +68,9 @@ namespace HelmetEditorPatch
 
             try
             {
-                var dbType = typeof(ContentDatabase);
                 // The singleton is read through its private static field. A null value or a null
                 // Landfall database means the content is not loaded yet, so polling goes on.
-                var instanceField = AccessTools.Field(dbType, "m_instance");
+                var instanceField = AccessTools.Field(typeof(ContentDatabase), "m_instance");
                 var content = (ContentDatabase)instanceField.GetValue(null);
                 if (content == null || content.LandfallContentDatabase == null)
                     return;
@@ -148,8 +147,7 @@ namespace HelmetEditorPatch
             }
 
             var loader = content.AssetLoader;
-            var loaderType = loader.GetType();
-            var nonStreamField = AccessTools.Field(loaderType, "m_nonStreamableAssets");
+            var nonStreamField = AccessTools.Field(loader.GetType(), "m_nonStreamableAssets");
             var assets = nonStreamField?.GetValue(loader)
                 as IDictionary<DatabaseID, UnityEngine.Object>;
 
@@ -1690,9 +1688,8 @@ namespace HelmetEditorPatch
             DatabaseEntity entity = templateEntity.ShallowCopy();
             entity.GUID = id;
             entity.Name = spec.DisplayName;
-            var keyField = AccessTools.Field(typeof(DatabaseEntity), "m_unlockKey");
             // The unlock key copied from the template entity is overwritten, as for guns.
-            keyField.SetValue(entity, "");
+            AccessTools.Field(typeof(DatabaseEntity), "m_unlockKey").SetValue(entity, "");
             AccessTools.Field(typeof(CharacterItem), "m_entity").SetValue(comp, entity);
 
             SetPrivate(comp, "m_gearType", spec.Gear);
