@@ -1718,7 +1718,7 @@ namespace HelmetEditorPatch
         /// table, are skipped. Example: if the seed's low 16 bits are 0xFFFE and both of the first
         /// two candidates are taken, the third is 800000.
         /// </summary>
-        private static DatabaseID NewId(IDictionary<DatabaseID, GameObject> props, DatabaseID templateGuid, string seed)
+        private static DatabaseID NewId(IDictionary<DatabaseID, GameObject> table, DatabaseID templateGuid, string seed)
         {
             int salt = StableId(seed);
 
@@ -1726,7 +1726,7 @@ namespace HelmetEditorPatch
             for (int offset = 0; offset < 4096; offset++)
             {
                 DatabaseID candidate = new DatabaseID(ModId, IdBase + ((salt + offset) & 0xFFFF));
-                if (candidate.Equals(templateGuid) || props.ContainsKey(candidate))
+                if (candidate.Equals(templateGuid) || table.ContainsKey(candidate))
                     continue;
 
                 return candidate;
